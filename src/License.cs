@@ -187,10 +187,10 @@ public static class License {
     }
 
     internal static string PeriodState(DateTime first, DateTime last, DateTime now) {
-        // Allows one day of drift. If now is more than a day earlier than the first-use or
+        // Allows less than one day of drift. If now is a day or more earlier than the first-use or
         // last-seen time, the clock is treated as turned back. Example: last = Mar 10 12:00, now =
-        // Mar 9 11:00 gives ClockError.
-        if (now < first.AddDays(-1) || now < last.AddDays(-1)) return "ClockError";
+        // Mar 9 12:00 gives ClockError.
+        if (now <= first.AddDays(-1) || now <= last.AddDays(-1)) return "ClockError";
         // The license runs exactly one calendar year from first use. Example: first = 2025-03-10
         // gives Active until 2026-03-10, then Expired.
         return now < first.AddYears(1) ? "Active" : "Expired";

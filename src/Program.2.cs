@@ -334,6 +334,7 @@ namespace LormeLix
             // the user interface; they create avoidable ambiguity about whether
             // both tabs must be present.
             AddSidebarHeader("CLIENT DATA", ref y);
+            AddNav("⇅", "Import & Export", "Import & Export", ref y);
             AddNav("▣", "Withholding Agent", "Withholding Agent", ref y);
             AddNav("☷", "Payees", "Payees", ref y);
             AddNav("✓", "Review & Validate", "Validation", ref y);
@@ -1070,7 +1071,7 @@ namespace LormeLix
         }
         // FTB handoff pages. These do not attempt to automate the upload
         // portal; they produce the flat CSV and supply built-in checks.
-        private static string ExcelColumn(int index)
+        internal static string ExcelColumn(int index)
         {
             string result = "";
             index++;
