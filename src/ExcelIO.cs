@@ -36,18 +36,14 @@ namespace LormeLix
                 SheetTable agent = new SheetTable { Name = AgentSheet };
                 agent.Rows.Add(new List<string> { "Field", "Value" });
                 // One label a row in Model.AgentLabels order, so label i sits on row i + 2.
-                foreach (string label in Model.AgentLabels)
-                {
-                    string value;
-                    agent.Rows.Add(new List<string> { label, data.Agent.TryGetValue(label, out value) ? value : "" });
-                }
+                foreach (string label in Model.AgentLabels) agent.Rows.Add(new List<string> { label, data.Agent[label] });
                 sheets.Add(agent);
             }
             SheetTable payees = new SheetTable { Name = PayeeSheet };
             payees.Rows.Add(Model.PayeeHeaders.ToList());
             // Select() leaves out deleted rows.
             foreach (DataRow row in data.Payees.Select())
-                payees.Rows.Add(Model.PayeeHeaders.Select(h => row.Table.Columns.Contains(h) ? Convert.ToString(row[h]) : "").ToList());
+                payees.Rows.Add(Model.PayeeHeaders.Select(h => Convert.ToString(row[h])).ToList());
             sheets.Add(payees);
             WriteXlsx(path, sheets);
         }
