@@ -61,9 +61,10 @@ namespace LormeLix
             // 6*556+2*278=3892 units, or 35.0 pt.
             double width = unitWidth * size / 1000.0, dw = rightX * 612 / 912.0, rw = maxWidth * 612 / 912.0;
             // Amounts are never truncated. A value that does not fit fails rather than print a
-            // wrong number.
+            // wrong number; one that fits is passed on with no width, so the rough estimate there
+            // cannot cut it.
             if (width > rw) throw new InvalidOperationException("Amount is too wide for its printed field: " + text);
-            TextPoints(dw - width, top * 792 / 1180.0, size, text, rw);
+            TextPoints(dw - width, top * 792 / 1180.0, size, text, 0);
         }
         internal void TextPointsMail(double x, double top, double size, string value)
         {

@@ -41,8 +41,9 @@ namespace LormeLix
             }
             SheetTable payees = new SheetTable { Name = PayeeSheet };
             payees.Rows.Add(Model.PayeeHeaders.ToList());
-            // Select() leaves out deleted rows.
-            foreach (DataRow row in data.Payees.Select())
+            // Deleted rows are left out, and the rest keep the table's order, the order the CSV
+            // checks number them in (Mono's Select() follows the grid's sort).
+            foreach (DataRow row in data.Payees.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted))
                 payees.Rows.Add(Model.PayeeHeaders.Select(h => Convert.ToString(row[h])).ToList());
             sheets.Add(payees);
             WriteXlsx(path, sheets);

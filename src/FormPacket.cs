@@ -181,7 +181,7 @@ static void Check(SimplePdfPage p, double x, double y, bool isChecked, double wi
 					case 'G': x = 348; y = 443; break; case 'H': x = 627; y = 413; break;
 					case 'I': x = 626; y = 443; break;
 				}
-				if (c == 'H') Check(p, 626, 443, true, 11, 12); else Check(p, x, y, true, 11, 12);
+				Check(p, x, y, true, 11, 12);
 			}
 			// A backup-withholding payee has the tax put on the backup line and zero on the
 			// regular line; other payees get the reverse, so the tax is never counted twice.

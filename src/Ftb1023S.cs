@@ -334,9 +334,9 @@ namespace LormeLix
         static string Quote(string field)
         {
             field = field ?? "";
-            // Fields with a comma or quote are quoted and inner quotes are doubled, so "A, B"
-            // becomes "\"A, B\"".
-            if (field.Contains(",") || field.Contains("\"")) return "\"" + field.Replace("\"", "\"\"") + "\"";
+            // Fields with a comma, quote or line break are quoted and inner quotes are doubled, so
+            // "A, B" becomes "\"A, B\"".
+            if (field.Contains(",") || field.Contains("\"") || field.Contains("\n") || field.Contains("\r")) return "\"" + field.Replace("\"", "\"\"") + "\"";
             return field;
         }
 

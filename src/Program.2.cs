@@ -118,7 +118,8 @@ namespace LormeLix
         }
         private Panel Page(string header, string description)
         {
-            mainContent.Controls.Clear();
+            // The previous page is disposed, not only removed, so its window handles are released.
+            while (mainContent.Controls.Count > 0) mainContent.Controls[0].Dispose();
             TableLayoutPanel frame = new TableLayoutPanel
             {
                 Dock = DockStyle.Fill, BackColor = soft,
@@ -536,7 +537,7 @@ namespace LormeLix
         }
         private void Dashboard()
         {
-            mainContent.Controls.Clear();
+            while (mainContent.Controls.Count > 0) mainContent.Controls[0].Dispose();
             Panel scroll = new Panel
             {
                 Dock = DockStyle.Fill, AutoScroll = true, BackColor = soft,
@@ -840,11 +841,10 @@ namespace LormeLix
                 SetChanged(); UpdatePayeeCount();
                 if (grid != null && grid.Rows.Count > 0)
                 {
-                    // The grid allows user-added rows, so its last row is always the empty new-row
-                    // placeholder. The payee just appended is therefore the second-to-last grid
-                    // row: with 3 payees, Rows.Count is 4 and the target is row 2. Math.Max keeps
-                    // the index at 0 when the placeholder is the only row.
-                    int target = Math.Max(0, grid.Rows.Count - 2);
+                    // The payee just appended is looked up by its data row, because a sorted grid
+                    // shows it at its sorted place. Math.Max keeps the index at 0 when the grid
+                    // does not show it.
+                    int target = Math.Max(0, GridRowIndex(row));
                     grid.CurrentCell = grid.Rows[target].Cells[0];
                     grid.BeginEdit(true);
                 }
@@ -1154,10 +1154,9 @@ namespace LormeLix
             else if (issue.PayeeIndex == -1 && issue.Field == "Tax Year") value = AgentValue("Tax Year");
             else if (issue.PayeeIndex >= 0)
             {
-                // PayeeIndex indexes the Select() array. Select() returns only current rows, so
-                // payees deleted but not yet committed are skipped, matching the counts used
-                // elsewhere.
-                DataRow[] payeeRows = data.Payees.Select();
+                // PayeeIndex indexes PayeeRows(), which skips payees deleted but not yet
+                // committed, matching the counts used elsewhere.
+                DataRow[] payeeRows = PayeeRows();
                 if (issue.PayeeIndex < payeeRows.Length)
                 {
                     DataRow row = payeeRows[issue.PayeeIndex];
@@ -1183,7 +1182,7 @@ namespace LormeLix
             if (string.IsNullOrWhiteSpace(value) && issue.PayeeIndex == -1) value = AgentValue(issue.Field);
             if (string.IsNullOrWhiteSpace(value) && issue.PayeeIndex >= 0)
             {
-                DataRow[] payeeRows = data.Payees.Select();
+                DataRow[] payeeRows = PayeeRows();
                 if (issue.PayeeIndex < payeeRows.Length && payeeRows[issue.PayeeIndex].Table.Columns.Contains(issue.Field))
                     value = Convert.ToString(payeeRows[issue.PayeeIndex][issue.Field]);
             }
@@ -1203,13 +1202,19 @@ namespace LormeLix
             string result;
             return data.Agent.TryGetValue(key, out result) ? (result ?? "") : "";
         }
+        // Current payees in table order, the order the CSV checks number them in. Mono's Select()
+        // follows the grid's sort instead.
+        private DataRow[] PayeeRows() { return data.Payees.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).ToArray(); }
+        // The payee grid's row for a payee, or -1. Once the grid is sorted it differs from the
+        // payee's position in the table.
+        private int GridRowIndex(DataRow row) { foreach (DataGridViewRow r in grid.Rows) if (r.DataBoundItem is DataRowView && ((DataRowView)r.DataBoundItem).Row == row) return r.Index; return -1; }
         private string CsvRecordName(CsvIssue issue)
         {
             // PayeeIndex -1 means the agent record, -2 means a file-level message, and 0 or above
-            // is a payee position in the Select() array.
+            // is a payee position in PayeeRows().
             if (issue.PayeeIndex == -1) return "Agent: " + Model.AgentName(data.Agent);
             if (issue.PayeeIndex < 0) return "File / all records";
-            DataRow[] payeeRows = data.Payees.Select();
+            DataRow[] payeeRows = PayeeRows();
             // A payee index past the current rows can occur when the payees changed after
             // validation; only the number is shown.
             if (issue.PayeeIndex >= payeeRows.Length) return "Payee " + (issue.PayeeIndex + 1);
@@ -1448,10 +1453,12 @@ namespace LormeLix
             if (issue.PayeeIndex >= 0)
             {
                 ShowPage("Payees");
-                // ShowPage rebuilds the grid, so its rows are looked up again here. The
-                // placeholder new row is never targeted. The grid row index is assumed to equal
-                // the Select() position used by PayeeIndex.
-                if (grid != null && issue.PayeeIndex < grid.Rows.Count && !grid.Rows[issue.PayeeIndex].IsNewRow)
+                // ShowPage rebuilds the grid, so its rows are looked up again here. The payee's
+                // grid row is found from its data row, because a sorted grid shows the payees in
+                // another order; the placeholder new row is never targeted.
+                DataRow[] payeeRows = PayeeRows();
+                int index = grid != null && issue.PayeeIndex < payeeRows.Length ? GridRowIndex(payeeRows[issue.PayeeIndex]) : -1;
+                if (index >= 0)
                 {
                     string field = issue.Field;
                     // The TIN type issue covers four flag columns; editing starts at the first,
@@ -1460,8 +1467,8 @@ namespace LormeLix
                     if (grid.Columns.Contains(field))
                     {
                         grid.ClearSelection();
-                        grid.CurrentCell = grid.Rows[issue.PayeeIndex].Cells[field];
-                        grid.FirstDisplayedScrollingRowIndex = issue.PayeeIndex;
+                        grid.CurrentCell = grid.Rows[index].Cells[field];
+                        grid.FirstDisplayedScrollingRowIndex = index;
                         grid.Focus(); grid.BeginEdit(true);
                         return;
                     }
@@ -1658,9 +1665,9 @@ namespace LormeLix
                 try
                 {
                     ExcelIO.Export(dialog.FileName, data, legacy);
-                    // The changed flag is cleared only after the export succeeds; a failed write
-                    // leaves it set.
-                    changed = false; fileLabel.Text = "Saved: " + dialog.FileName;
+                    // The changed flag is cleared only after a complete export succeeds; a failed
+                    // write, or a legacy file without the agent data, leaves it set.
+                    if (!legacy) { changed = false; fileLabel.Text = "Saved: " + dialog.FileName; }
                     RecentFiles.Add(dialog.FileName);
                     MessageBox.Show(this, legacy ? "Legacy 20-column payee workbook created.\n\nAgent information is not present in the legacy-only file." :
                         "Complete client workbook saved with agent and payee tabs.\n\nThis file contains unencrypted taxpayer information: store and transmit securely.",

@@ -106,9 +106,9 @@ namespace LormeLix
             if (d["Agent Address Line 1"].Trim().Length == 0 || d["Agent City"].Trim().Length == 0 || d["Agent State"].Trim().Length == 0 || d["Agent ZIP / Postal Code"].Trim().Length == 0)
                 issues.Add("Withholding agent: complete mailing address, city, state, and ZIP.");
             if (d["Due Date Code (04-15 / 06-15 / 09-15 / 01-15)"].Trim().Length == 0) issues.Add("Withholding agent: select or enter the correct due date code.");
-            // A table whose rows are all marked deleted still has a nonzero Rows.Count, so this
-            // message does not appear for it.
-            if (t.Rows.Count == 0) issues.Add("Payees: no records have been imported.");
+            // Select() leaves out rows marked deleted, so a table holding only those gets this
+            // message too.
+            if (t.Select().Length == 0) issues.Add("Payees: no records have been imported.");
 
             // The row counter advances only for rows that are not deleted, so messages number the
             // visible rows from 1.

@@ -26,6 +26,8 @@ namespace LormeLix.Tests
 
         static int Count(string text, string pattern) { return Regex.Matches(text, pattern).Count; }
 
+        static string Mark(double x, double y) { SimplePdfPage page = new SimplePdfPage(null); page.MarkBox(x, y, 11, 12); return page.Operations.ToString(); }
+
         [Fact]
         public void GenerateWritesThreePdfsWithDemoOnEveryPage()
         {
@@ -33,7 +35,9 @@ namespace LormeLix.Tests
             Directory.CreateDirectory(folder);
             try
             {
-                string[] files = FormPacket.Generate(Sample.Client(5), new FormPacketOptions { Folder = folder });
+                ClientCase client = Sample.Client(5);
+                client.Payees.Rows[0]["Income Type"] = "H";
+                string[] files = FormPacket.Generate(client, new FormPacketOptions { Folder = folder });
                 Assert.Equal(new[] { "Form_592.pdf", "Form_592-B_Duplex.pdf", "Form_592-V.pdf" }, files.Select(Path.GetFileName));
                 int[] pages = { 3, 10, 1 };
                 for (int i = 0; i < 3; i++)
@@ -44,6 +48,14 @@ namespace LormeLix.Tests
                     Assert.False(License.IsRegistered);
                     Assert.Equal(pages[i], Count(pdf, @"\(DEMO\) Tj"));
                 }
+                // Income type H is marked in its own box on Form 592-B, not in the box for I.
+                string front = Encoding.GetEncoding(1252).GetString(File.ReadAllBytes(files[1]));
+                Assert.Contains(Mark(627, 413), front);
+                Assert.DoesNotContain(Mark(626, 443), front);
+                // An amount whose glyph widths fit its field prints whole.
+                SimplePdfPage page = new SimplePdfPage(null);
+                page.TextRight(800, 100, 10, "1,111,111", 70);
+                Assert.Contains("(1,111,111) Tj", page.Operations.ToString());
             }
             finally { Directory.Delete(folder, true); }
         }

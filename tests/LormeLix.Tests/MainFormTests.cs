@@ -124,29 +124,49 @@ namespace LormeLix.Tests
         [Fact]
         public void SidebarReachesTheImportExportPage()
         {
+            string path = Sample.TempFile(".xlsx");
             using (MainForm form = Ui.Open())
             {
                 Ui.Click(form, "Import & Export");
+                Button template = Ui.Find<Button>(form, "Open Client Template");
                 Assert.True(Ui.Find<Button>(form, "Import & Export").Font.Bold);
-                Assert.NotNull(Ui.Find<Button>(form, "Open Client Template"));
+                Assert.NotNull(template);
                 Assert.Equal(new[] { "No payees" }, Ui.Answering(DialogResult.OK, () => Ui.Click(form, "Export Legacy Payees")));
+                // A page's controls are disposed when another page replaces it.
+                Load(form, Sample.Client(1));
+                Ui.Click(form, "Withholding Agent");
+                Assert.True(template.IsDisposed);
+                // The legacy workbook holds no agent data, so an agent edit stays unsaved after it.
+                Editor(form, "Agent City").Text = "Fresno";
+                Ui.Click(form, "Import & Export");
+                try
+                {
+                    Assert.Equal(new[] { "Save As", "Export complete" }, Ui.Answering(DialogResult.OK, () => Ui.Click(form, "Export Legacy Payees"), Ui.SaveAs(path)));
+                    Assert.True(File.Exists(path));
+                }
+                finally { File.Delete(path); }
+                Assert.Equal(new[] { "Unsaved client" }, Ui.Answering(DialogResult.No, () => Ui.Click(form, "+ New")));
             }
         }
 
         [Fact]
         public void CsvPageShowsEachIssueWithItsEnteredValueAndOpensItsEditor()
         {
-            ClientCase client = Sample.Client(1);
+            ClientCase client = Sample.Client(2);
             client.Agent["Agent Tax ID Number"] = "000000000";
-            client.Payees.Rows[0]["Income Type"] = "1";
+            client.Payees.Rows[1]["Income Type"] = "1";
             using (MainForm form = Ui.Open())
             {
                 Load(form, client);
+                // The payee grid is sorted so that the grid's row order differs from the payee order.
+                Ui.Click(form, "Payees");
+                DataGridView sorted = Ui.All(form).OfType<DataGridView>().Single();
+                sorted.Sort(sorted.Columns["Business Name"], System.ComponentModel.ListSortDirection.Descending);
                 Ui.Click(form, "Create FTB SWIFT CSV");
                 DataGridView issues = Ui.All(form).OfType<DataGridView>().Single();
                 string[][] rows = issues.Rows.Cast<DataGridViewRow>().Select(r => r.Cells.Cast<DataGridViewCell>().Select(c => (string)c.Value).ToArray()).ToArray();
                 string[] income = rows.Single(r => r[2] == "Income Type");
-                Assert.Equal(new[] { "ERROR", "Payee 1: Payee Number 1", "1 (old code: Entertainment)", "Payees!T2" }, new[] { income[0], income[1], income[3], income[5] });
+                Assert.Equal(new[] { "ERROR", "Payee 2: Payee Number 2", "1 (old code: Entertainment)", "Payees!T3" }, new[] { income[0], income[1], income[3], income[5] });
                 Assert.Contains("Entertainment", income[4]);
                 string[] id = rows.Single(r => r[2] == "Agent Tax ID Number");
                 Assert.Equal(new[] { "000000000", "Withholding Agent!B8" }, new[] { id[3], id[5] });
@@ -155,7 +175,7 @@ namespace LormeLix.Tests
                 doubleClick.Invoke(issues, new object[] { new DataGridViewCellEventArgs(0, rows.ToList().IndexOf(income)) });
                 DataGridView payees = Ui.All(form).OfType<DataGridView>().Single();
                 Assert.Equal("Income Type", payees.CurrentCell.OwningColumn.Name);
-                Assert.Equal(0, payees.CurrentCell.RowIndex);
+                Assert.Same(client.Payees.Rows[1], ((System.Data.DataRowView)payees.CurrentRow.DataBoundItem).Row);
             }
         }
 

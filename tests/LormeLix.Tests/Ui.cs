@@ -73,6 +73,18 @@ namespace LormeLix.Tests
             }
             return seen;
         }
+
+        /// <summary>Answers a Save As window by typing path as the file name and pressing Save.</summary>
+        public static Func<Form, bool> SaveAs(string path)
+        {
+            return f =>
+            {
+                if (f.Text != "Save As") return false;
+                All(f).OfType<ComboBox>().Single(c => c.Text.EndsWith(".xlsx")).Text = path;
+                Find<Button>(f, "Save").PerformClick();
+                return true;
+            };
+        }
     }
 }
 
