@@ -41,9 +41,7 @@ namespace LormeLix
             }
             SheetTable payees = new SheetTable { Name = PayeeSheet };
             payees.Rows.Add(Model.PayeeHeaders.ToList());
-            // Deleted rows are left out, and the rest keep the table's order, the order the CSV
-            // checks number them in (Mono's Select() follows the grid's sort).
-            foreach (DataRow row in data.Payees.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted))
+            foreach (DataRow row in Model.CurrentRows(data.Payees))
                 payees.Rows.Add(Model.PayeeHeaders.Select(h => Convert.ToString(row[h])).ToList());
             sheets.Add(payees);
             WriteXlsx(path, sheets);

@@ -1154,9 +1154,9 @@ namespace LormeLix
             else if (issue.PayeeIndex == -1 && issue.Field == "Tax Year") value = AgentValue("Tax Year");
             else if (issue.PayeeIndex >= 0)
             {
-                // PayeeIndex indexes PayeeRows(), which skips payees deleted but not yet
+                // PayeeIndex indexes Model.CurrentRows, which skips payees deleted but not yet
                 // committed, matching the counts used elsewhere.
-                DataRow[] payeeRows = PayeeRows();
+                DataRow[] payeeRows = Model.CurrentRows(data.Payees);
                 if (issue.PayeeIndex < payeeRows.Length)
                 {
                     DataRow row = payeeRows[issue.PayeeIndex];
@@ -1182,7 +1182,7 @@ namespace LormeLix
             if (string.IsNullOrWhiteSpace(value) && issue.PayeeIndex == -1) value = AgentValue(issue.Field);
             if (string.IsNullOrWhiteSpace(value) && issue.PayeeIndex >= 0)
             {
-                DataRow[] payeeRows = PayeeRows();
+                DataRow[] payeeRows = Model.CurrentRows(data.Payees);
                 if (issue.PayeeIndex < payeeRows.Length && payeeRows[issue.PayeeIndex].Table.Columns.Contains(issue.Field))
                     value = Convert.ToString(payeeRows[issue.PayeeIndex][issue.Field]);
             }
@@ -1202,19 +1202,16 @@ namespace LormeLix
             string result;
             return data.Agent.TryGetValue(key, out result) ? (result ?? "") : "";
         }
-        // Current payees in table order, the order the CSV checks number them in. Mono's Select()
-        // follows the grid's sort instead.
-        private DataRow[] PayeeRows() { return data.Payees.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).ToArray(); }
         // The payee grid's row for a payee, or -1. Once the grid is sorted it differs from the
         // payee's position in the table.
         private int GridRowIndex(DataRow row) { foreach (DataGridViewRow r in grid.Rows) if (r.DataBoundItem is DataRowView && ((DataRowView)r.DataBoundItem).Row == row) return r.Index; return -1; }
         private string CsvRecordName(CsvIssue issue)
         {
             // PayeeIndex -1 means the agent record, -2 means a file-level message, and 0 or above
-            // is a payee position in PayeeRows().
+            // is a payee position in Model.CurrentRows.
             if (issue.PayeeIndex == -1) return "Agent: " + Model.AgentName(data.Agent);
             if (issue.PayeeIndex < 0) return "File / all records";
-            DataRow[] payeeRows = PayeeRows();
+            DataRow[] payeeRows = Model.CurrentRows(data.Payees);
             // A payee index past the current rows can occur when the payees changed after
             // validation; only the number is shown.
             if (issue.PayeeIndex >= payeeRows.Length) return "Payee " + (issue.PayeeIndex + 1);
@@ -1456,7 +1453,7 @@ namespace LormeLix
                 // ShowPage rebuilds the grid, so its rows are looked up again here. The payee's
                 // grid row is found from its data row, because a sorted grid shows the payees in
                 // another order; the placeholder new row is never targeted.
-                DataRow[] payeeRows = PayeeRows();
+                DataRow[] payeeRows = Model.CurrentRows(data.Payees);
                 int index = grid != null && issue.PayeeIndex < payeeRows.Length ? GridRowIndex(payeeRows[issue.PayeeIndex]) : -1;
                 if (index >= 0)
                 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.IO;
+using System.Linq;
 using System.Windows.Forms;
 
 namespace LormeLix
@@ -82,6 +83,9 @@ namespace LormeLix
             if (!decimal.TryParse(cleaned, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out x)) return 0m;
             return x;
         }
+        // The rows not deleted, in table order: the order the CSV checks number payees in. Mono's
+        // Select() follows the grid's sort instead.
+        public static DataRow[] CurrentRows(DataTable t) { return t.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Deleted).ToArray(); }
         public static decimal Sum(DataTable t, string col)
         {
             decimal total = 0m;
