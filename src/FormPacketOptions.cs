@@ -1,7 +1,3 @@
-using System.Drawing.Drawing2D;
-using System.Drawing.Imaging;
-using System.Windows.Forms;
-
 namespace LormeLix
 {
     /// <summary>All local options needed before drawing the flat-print packet.</summary>

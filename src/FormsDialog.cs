@@ -1,11 +1,6 @@
 using System;
-using System.CodeDom.Compiler;
-using System.Collections.Generic;
 using System.Drawing;
 using System.IO;
-using System.IO.Compression;
-using System.Linq;
-using System.Security.Cryptography;
 using System.Windows.Forms;
 
 namespace LormeLix

@@ -1,7 +1,6 @@
 using System;
 using System.IO;
 using System.Linq;
-using System.Data;
 using System.Text;
 using System.Text.RegularExpressions;
 
