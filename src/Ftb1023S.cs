@@ -275,8 +275,8 @@ namespace LormeLix
             // Only the exact "12345-6789" or "12345 6789" form is split. Any other value goes
             // whole into ZIP 5 and fails there if it has more than five digits.
             string zip = Read(a, "Agent ZIP / Postal Code"), z5 = zip, z4 = "";
-            var zm = System.Text.RegularExpressions.Regex.Match(zip, @"^(\d{5})[- ](\d{4})$");
-            if (zm.Success) { z5 = zm.Groups[1].Value; z4 = zm.Groups[2].Value; }
+            var zipMatch = System.Text.RegularExpressions.Regex.Match(zip, @"^(\d{5})[- ](\d{4})$");
+            if (zipMatch.Success) { z5 = zipMatch.Groups[1].Value; z4 = zipMatch.Groups[2].Value; }
             FillAddress(result, "Agent", agent, Read(a, "Agent Address Line 1"), Read(a, "Agent Address Line 2"), Read(a, "Agent City"), Read(a, "Agent State"), z5, z4, Read(a, "Agent Country"));
             Put(agent, "Domestic Quarter", due);
             // A blank amount defaults to "0.00", so these agent amounts are never reported
@@ -293,10 +293,10 @@ namespace LormeLix
                 if (p.RowState == DataRowState.Deleted) continue;
                 ordinal++;
                 string where = "Payee " + ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture);
-                var x = NewRecord();
-                Put(x, "Payee Num", ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture));
-                Put(x, "Taxable Year", taxYear);
-                FillName(result, where, x, Read(p, "Business Name"), Read(p, "First"), Read(p, "Initial"), Read(p, "Last"));
+                var record = NewRecord();
+                Put(record, "Payee Num", ordinal.ToString(System.Globalization.CultureInfo.InvariantCulture));
+                Put(record, "Taxable Year", taxYear);
+                FillName(result, where, record, Read(p, "Business Name"), Read(p, "First"), Read(p, "Initial"), Read(p, "Last"));
                 // When several flags are set, the last one checked wins the type, and the count
                 // raises an error.
                 string type = ""; int flags = 0;
@@ -310,15 +310,15 @@ namespace LormeLix
                 // The one SSN-or-ITIN flag is split by pattern: nine digits starting with 9 with 7
                 // or 8 as the fourth digit is an ITIN.
                 if (type == "SSN" && tinText.Length == 9 && tinText[0] == '9' && (tinText[3] == '7' || tinText[3] == '8')) type = "ITIN";
-                FillId(result, where, x, tinText, type);
-                FillAddress(result, where, x, Read(p, "Address"), "", Read(p, "City"), Read(p, "State"), Read(p, "Zip5"), Read(p, "Zip4"), Read(p, "Country"));
+                FillId(result, where, record, tinText, type);
+                FillAddress(result, where, record, Read(p, "Address"), "", Read(p, "City"), Read(p, "State"), Read(p, "Zip5"), Read(p, "Zip4"), Read(p, "Country"));
                 string incomeType = IncomeType(result, where, p);
                 // The empty kind means only the presence and 22-character limit are checked.
                 Check(result, where, "Income Type", incomeType, 22, true, "");
-                Put(x, "Income Type", incomeType);
-                FillAmount(result, where, x, "Income Subject to Withholding", Read(p, "Total Income"), true);
-                FillAmount(result, where, x, "Amount Withheld", Read(p, "Tax Withheld"), true);
-                result.Records.Add(x);
+                Put(record, "Income Type", incomeType);
+                FillAmount(result, where, record, "Income Subject to Withholding", Read(p, "Total Income"), true);
+                FillAmount(result, where, record, "Amount Withheld", Read(p, "Tax Withheld"), true);
+                result.Records.Add(record);
             }
             if (ordinal == 0) Error(result, "Payees", "at least one payee is required.");
             if (ordinal > 99999) Error(result, "Payees", "the 5-digit Payee Num field supports at most 99,999 payees.");

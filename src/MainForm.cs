@@ -288,13 +288,13 @@ namespace LormeLix
             };
             license.Click += (s, e) => Register();
             links.Controls.Add(license);
-            LinkLabel helpLink = new LinkLabel
+            LinkLabel aboutLink = new LinkLabel
             {
                 Text = "About", Left = 145, Top = 13, AutoSize = true,
                 Font = new Font("Segoe UI", 8.7F, FontStyle.Bold), LinkColor = blue
             };
-            helpLink.Click += (s, e) => About();
-            links.Controls.Add(helpLink);
+            aboutLink.Click += (s, e) => About();
+            links.Controls.Add(aboutLink);
             topbar.Controls.Add(links);
             Action arrange = () =>
             {
@@ -486,18 +486,18 @@ namespace LormeLix
                 ForeColor = muted, Font = new Font("Segoe UI", 10.2F)
             };
             banner.Controls.Add(description);
-            Button get = Btn("Get Started  →", (s, e) => Import(), true);
-            get.Left = 30; get.Top = 185; get.Width = 165; get.Height = 34;
-            banner.Controls.Add(get);
+            Button getStarted = Btn("Get Started  →", (s, e) => Import(), true);
+            getStarted.Left = 30; getStarted.Top = 185; getStarted.Width = 165; getStarted.Height = 34;
+            banner.Controls.Add(getStarted);
             AnnualLicenseStatus startStatus = License.Current;
-            Label signedInAs = new Label
+            Label licenseStatus = new Label
             {
                 Text = startStatus.Display, Left = 211, Top = 192, Width = 480,
                 Height = 27, BackColor = Color.FromArgb(237, 247, 255),
                 ForeColor = startStatus.IsBlocked ? Color.FromArgb(181, 61, 48) : navy,
                 Font = new Font("Segoe UI", 10F, FontStyle.Bold), TextAlign = ContentAlignment.MiddleLeft
             };
-            banner.Controls.Add(signedInAs);
+            banner.Controls.Add(licenseStatus);
             banner.Resize += (s, e) =>
             {
                 title.Width = Math.Min(650, Math.Max(250, banner.ClientSize.Width * 57 / 100));
@@ -779,8 +779,8 @@ namespace LormeLix
                 Panel box = new Panel { Width = 320, Height = 80, Margin = new Padding(7, 3, 13, 1) };
                 // The format hints are cut from the labels because the picker and check boxes
                 // already enforce the format.
-                string short_label = k.Replace(" (04-15 / 06-15 / 09-15 / 01-15)", "").Replace(" (letters A-H separated by commas)", "");
-                Label label = new Label { Text = short_label, Top = 6, Left = 0, Width = 305, Height = 26, ForeColor = navy, Font = new Font("Segoe UI", 9F, FontStyle.Bold) };
+                string shortLabel = k.Replace(" (04-15 / 06-15 / 09-15 / 01-15)", "").Replace(" (letters A-H separated by commas)", "");
+                Label label = new Label { Text = shortLabel, Top = 6, Left = 0, Width = 305, Height = 26, ForeColor = navy, Font = new Font("Segoe UI", 9F, FontStyle.Bold) };
                 box.Controls.Add(label);
                 if (k == FilingDueKey)
                 {

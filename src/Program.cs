@@ -141,9 +141,9 @@ namespace LormeLix
                 }
                 // These four columns act as TIN-type flags. A row passes only when exactly one of
                 // them holds "1". A blank or any other value counts as unset.
-                string[] ts = new string[]{"SSN or ITIN","FEIN","CA Corp NO","SOS File No"};
+                string[] tinFlags = new string[]{"SSN or ITIN","FEIN","CA Corp NO","SOS File No"};
                 int flags = 0;
-                foreach (string c in ts) if (Convert.ToString(r[c]).Trim() == "1") flags++;
+                foreach (string c in tinFlags) if (Convert.ToString(r[c]).Trim() == "1") flags++;
                 if (flags != 1) issues.Add(prefix + "exactly one TIN type flag should be 1.");
                 row++;
             }

@@ -19,14 +19,14 @@ namespace LormeLix
         {
             // 0.6710526 is 612/912 and 0.6711864 is 792/1180, mapping artwork pixels to points.
             // For example, y=100 gives a top of 792-67.1=724.9.
-            double scale = 0.6710526315789473;
-            double vertSc = 0.6711864406779661;
+            double horizontalScale = 0.6710526315789473;
+            double verticalScale = 0.6711864406779661;
             // The cross spans only the middle half of the box on each axis, leaving a quarter
             // margin on every side.
-            double left = (x + width*0.25) * scale;
-            double right = (x + width*0.75) * scale;
-            double top = 792 - (y + height*0.25) * vertSc;
-            double bottom = 792 - (y + height*0.75) * vertSc;
+            double left = (x + width*0.25) * horizontalScale;
+            double right = (x + width*0.75) * horizontalScale;
+            double top = 792 - (y + height*0.25) * verticalScale;
+            double bottom = 792 - (y + height*0.75) * verticalScale;
             Operations.AppendFormat(CultureInfo.InvariantCulture, "q 0.04 0.15 0.35 RG 1.15 w 1 J {0:0.###} {1:0.###} m {2:0.###} {3:0.###} l {0:0.###} {3:0.###} m {2:0.###} {1:0.###} l S Q\n",
                 left, top, right, bottom);
         }
@@ -57,12 +57,12 @@ namespace LormeLix
             }
             // The glyph widths come from the table above. For example, "1,234.56" at size 9 is
             // 6*556+2*278=3892 units, or 35.0 pt.
-            double width = unitWidth * size / 1000.0, dw = rightX * 612 / 912.0, rw = maxWidth * 612 / 912.0;
+            double width = unitWidth * size / 1000.0, rightEdge = rightX * 612 / 912.0, fieldWidth = maxWidth * 612 / 912.0;
             // Amounts are never truncated. A value that does not fit fails rather than print a
             // wrong number; one that fits is passed on with no width, so the rough estimate there
             // cannot cut it.
-            if (width > rw) throw new InvalidOperationException("Amount is too wide for its printed field: " + text);
-            TextPoints(dw - width, top * 792 / 1180.0, size, text, 0);
+            if (width > fieldWidth) throw new InvalidOperationException("Amount is too wide for its printed field: " + text);
+            TextPoints(rightEdge - width, top * 792 / 1180.0, size, text, 0);
         }
         internal void TextPointsMail(double x, double top, double size, string value)
         {
@@ -150,8 +150,7 @@ namespace LormeLix
                 string dictText = String.Format(CultureInfo.InvariantCulture, 
                     "<< /Type /Page /Parent 2 0 R /MediaBox [0 0 612 792] /Resources << /Font << /F1 {0} 0 R /F2 {3} 0 R /F3 {4} 0 R >> /ExtGState << /GSdemo {5} 0 R >> {1} >> /Contents {2} 0 R >>",
                     font, image, content, fontTimes, fontBold, gs);
-                int pageObj = AddObj(objs, Ascii(dictText));
-                pageObjs.Add(pageObj);
+                pageObjs.Add(AddObj(objs, Ascii(dictText)));
             }
             // Now that Kids are known fill in pages object.
             objs[pagesObj - 1].Bytes = Ascii("<< /Type /Pages /Kids [" + string.Join(" ", pageObjs.Select(x => x + " 0 R").ToArray()) + "] /Count " + pages.Count + " >>");
