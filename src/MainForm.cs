@@ -627,7 +627,9 @@ namespace LormeLix
                         Height = 22, LinkColor = deepBlue, Font = new Font("Segoe UI", 9F),
                         AutoEllipsis = true
                     };
-                    link.Click += (s, e) => LoadWorkbook(path);
+                    // The load rebuilds the Dashboard and disposes this link, so it runs after the
+                    // link's own click, mouse-up included, has finished.
+                    link.Click += (s, e) => BeginInvoke((Action)(() => LoadWorkbook(path)));
                     recent.Controls.Add(link);
                     y += 29;
                 }

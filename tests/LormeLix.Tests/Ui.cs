@@ -40,8 +40,16 @@ namespace LormeLix.Tests
             Control c = Find<Control>(root, text);
             Assert.True(c != null, "No control '" + text + "'");
             if (c is Button) ((Button)c).PerformClick();
+            else if (c is LinkLabel) { Mouse(c, 0x201); Mouse(c, 0x202); }
             else typeof(Control).GetMethod("OnClick", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { EventArgs.Empty });
             Application.DoEvents();
+        }
+
+        /// <summary>Sends c a left-button message (0x201 down, 0x202 up) at a point on its text, as a mouse click does.</summary>
+        static void Mouse(Control c, int message)
+        {
+            Message m = Message.Create(c.Handle, message, (IntPtr)(message == 0x201 ? 1 : 0), (IntPtr)((c.Height / 2 << 16) | 4));
+            typeof(Control).GetMethod("WndProc", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(c, new object[] { m });
         }
 
         public static ClientCase Client(MainForm form)
